@@ -397,8 +397,11 @@ internal sealed class VentanaPrincipal : Form
         try
         {
             // UseShellExecute opens the URL in the default browser; launch errors are swallowed
-            // and the window stays open.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            // and the window stays open. Mono's shell execute never reaches xdg-open for a URL, so
+            // outside Windows xdg-open is called directly.
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", $"\"{url}\"")
+                : new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch
         {
