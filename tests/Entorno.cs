@@ -9,7 +9,7 @@ namespace MeldeRel.DesktopHost.Tests;
 
 internal static class Entorno
 {
-    // The runner may load a shadow copy of this assembly; the base folder is the build's.
+    // The runner may load a shadow copy of this assembly, not the build folder.
     public static readonly string Carpeta = AppDomain.CurrentDomain.BaseDirectory;
     public static readonly string RaizServidor = Path.GetFullPath(Path.Combine(Carpeta, "../../../../stubs/servidor"));
     private static readonly BlockingCollection<Action> Ventanas = [];

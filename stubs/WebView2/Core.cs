@@ -172,7 +172,7 @@ public sealed class CoreWebView2(Action<Action> enHiloVentana)
         string? metodo = (string?)mensaje["method"];
         if (mensaje["id"] is JToken id && _pendientes.TryRemove((int)id, out var respuesta))
         {
-            // An error answer has no result; its caller gets an empty one.
+            // An error answer gives an empty result.
             respuesta.TrySetResult(mensaje["result"] as JObject ?? []);
         }
         else if (metodo == "Target.attachedToTarget" &&

@@ -64,22 +64,13 @@ public class WebView2 : Control
         _ = MostrarPaginaAsync();
     }
 
-    protected override async void OnMouseClick(MouseEventArgs e)
+    protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        if (e.Button != MouseButtons.Left || CoreWebView2 is null)
+        if (e.Button == MouseButtons.Left && CoreWebView2 is not null)
         {
-            return;
+            _ = HacerClicAsync(e.X, e.Y);
         }
-
-        foreach (string tipo in new[] { "mousePressed", "mouseReleased" })
-        {
-            await CoreWebView2.EnviarAsync(
-                "Input.dispatchMouseEvent",
-                new { type = tipo, x = e.X, y = e.Y, button = "left", clickCount = 1 });
-        }
-
-        await MostrarPaginaAsync();
     }
 
     protected override void Dispose(bool disposing)
@@ -90,6 +81,18 @@ public class WebView2 : Control
         }
 
         base.Dispose(disposing);
+    }
+
+    private async Task HacerClicAsync(int x, int y)
+    {
+        foreach (string tipo in new[] { "mousePressed", "mouseReleased" })
+        {
+            await CoreWebView2.EnviarAsync(
+                "Input.dispatchMouseEvent",
+                new { type = tipo, x, y, button = "left", clickCount = 1 });
+        }
+
+        await MostrarPaginaAsync();
     }
 
     // The page, rendered at the control's size, is the control's background.
