@@ -213,30 +213,30 @@ internal sealed class VentanaPrincipal : Form
         evento.ResultFilePath = rutaTemporal;
 
         CoreWebView2DownloadOperation operacion = evento.DownloadOperation;
-    operacion.StateChanged += (_, _) =>
-    {
-      if (operacion.State == CoreWebView2DownloadState.InProgress)
-      {
-        return;
-      }
+        operacion.StateChanged += (_, _) =>
+        {
+            if (operacion.State == CoreWebView2DownloadState.InProgress)
+            {
+                return;
+            }
 
-      // Any final state, not only Completed, ends the wait; success also requires a non-empty file
-      // on disk.
-      bool exitoso = operacion.State == CoreWebView2DownloadState.Completed &&
-                     File.Exists(rutaTemporal) &&
-                     new FileInfo(rutaTemporal).Length > 0;
-      try
-      {
-        // A failure to delete the temp file is ignored so it never blocks reporting the result.
-        File.Delete(rutaTemporal);
-      }
-      catch (IOException)
-      {
-      }
+            // Any final state, not only Completed, ends the wait; success also requires a non-empty file
+            // on disk.
+            bool exitoso = operacion.State == CoreWebView2DownloadState.Completed &&
+                           File.Exists(rutaTemporal) &&
+                           new FileInfo(rutaTemporal).Length > 0;
+            try
+            {
+                // A failure to delete the temp file is ignored so it never blocks reporting the result.
+                File.Delete(rutaTemporal);
+            }
+            catch (IOException)
+            {
+            }
 
-      // TrySetResult tolerates repeated final notifications; only the first value counts.
-      _resultadoDescargaPrueba.TrySetResult(exitoso);
-    };
+            // TrySetResult tolerates repeated final notifications; only the first value counts.
+            _resultadoDescargaPrueba.TrySetResult(exitoso);
+        };
     }
 
     private async void NavegacionCompletadaAsync(
